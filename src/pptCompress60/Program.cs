@@ -47,7 +47,7 @@ namespace pptCompress
             string extStr;
             bool isPPT = false;
             //设置压缩包图片质量
-            int quailty = int.Parse(args[2]);
+            uint quailty = uint.Parse(args[2]);
             try
             {
                 
