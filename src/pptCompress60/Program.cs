@@ -47,7 +47,7 @@ namespace pptCompress
             string extStr;
             bool isPPT = false;
             //设置压缩包图片质量
-            uint quailty = uint.Parse(args[2]);
+            uint quality = uint.Parse(args[2]);
             try
             {
                 
@@ -88,7 +88,7 @@ namespace pptCompress
                                     System.Drawing.Image r = System.Drawing.Image.FromStream(fileStream);
                                     r.Save(path + pName + ".png");
                                     ImageMagick.MagickImage img = new ImageMagick.MagickImage(path + pName + ".png");
-                                    img.Quality = quailty;
+                                    img.Quality = quality;
                                     img.Strip();
                                     img.Write(path + pName + ".png", ImageMagick.MagickFormat.Png8);
                                     img.Dispose();
@@ -103,7 +103,7 @@ namespace pptCompress
                                 using (System.IO.Stream fileStream = zFile.GetInputStream(entry))
                                 {
                                     ImageMagick.MagickImage img = new ImageMagick.MagickImage(fileStream);
-                                    img.Quality = quailty;
+                                    img.Quality = quality;
                                     img.Strip();
                                     img.Write(path + pName + ".jpg", ImageMagick.MagickFormat.Jpg);
                                     img.Dispose();
@@ -118,7 +118,7 @@ namespace pptCompress
                                 using (System.IO.Stream fileStream = zFile.GetInputStream(entry))
                                 {
                                     ImageMagick.MagickImage img = new ImageMagick.MagickImage(fileStream);
-                                    img.Quality = quailty;
+                                    img.Quality = quality;
                                     img.Strip();
                                     img.Write(path + pName + ".jpeg", ImageMagick.MagickFormat.Jpeg);
                                     img.Dispose();
