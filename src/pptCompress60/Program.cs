@@ -26,9 +26,8 @@ namespace pptCompress
                     {
                     }
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    string s = ex.Message;
                     Console.Write("-11111");
                 }
                 return;
@@ -174,9 +173,8 @@ namespace pptCompress
                     #endregion
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string s = ex.Message;
                 Console.Write("-122222");
             }
             //使之兼容
@@ -192,7 +190,7 @@ namespace pptCompress
             if (!string.IsNullOrEmpty(str))
             {
                 StringBuilder sb = new StringBuilder();
-                string[] strs = str.ToString().Split(new string[] { "</p><p>" }, StringSplitOptions.RemoveEmptyEntries);
+                string[] strs = str.Split(new string[] { "</p><p>" }, StringSplitOptions.RemoveEmptyEntries);
                 for (int v = 0; v < strs.Length; v++)
                 {
                     sb.Append(strs[v].Trim());
